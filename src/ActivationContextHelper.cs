@@ -38,7 +38,7 @@ namespace BradeNo.AspManifestHelpers
             // creation or activation.
             lock (this)
             {
-                if (m_hActCtx.ToInt32() != 0)
+                if (m_hActCtx.ToInt64() != 0)
                 {
                     ReleaseActCtx(m_hActCtx);
                 }
@@ -115,11 +115,11 @@ namespace BradeNo.AspManifestHelpers
 
             IntPtr hActCtx = CreateActCtx(ref actctx);
             // CreateActCtx reports failure with INVALID_HANDLE_VALUE (-1), not zero.
-            if (INVALID_HANDLE_VALUE == hActCtx.ToInt32())
+            if (INVALID_HANDLE_VALUE == hActCtx.ToInt64())
             {
                 dwError = (uint)Marshal.GetLastWin32Error();
             }
-            return (INVALID_HANDLE_VALUE != hActCtx.ToInt32());
+            return (INVALID_HANDLE_VALUE != hActCtx.ToInt64());
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace BradeNo.AspManifestHelpers
 
             lock (this)
             {
-                if (m_hActCtx.ToInt32() != 0)
+                if (m_hActCtx.ToInt64() != 0)
                 {
                     dwError = ERROR_ALREADY_INITIALIZED;
                     bRet = false;
@@ -157,7 +157,7 @@ namespace BradeNo.AspManifestHelpers
                 else
                 {
                     m_hActCtx = CreateActCtx(ref actctx);
-                    if (INVALID_HANDLE_VALUE == m_hActCtx.ToInt32())
+                    if (INVALID_HANDLE_VALUE == m_hActCtx.ToInt64())
                     {
                         dwError = (uint)Marshal.GetLastWin32Error();
                         // The handle goes back to zero so that later calls see no context instead
@@ -182,7 +182,7 @@ namespace BradeNo.AspManifestHelpers
 
             lock (this)
             {
-                if (m_hActCtx.ToInt32() == 0)
+                if (m_hActCtx.ToInt64() == 0)
                 {
                     dwError = ERROR_INVALID_HANDLE;
                 }
@@ -204,7 +204,7 @@ namespace BradeNo.AspManifestHelpers
             lock (this)
             {
                 // An existing context is reused. In that case only ActivateContext sets dwError.
-                if (m_hActCtx.ToInt32() != 0 || CreateContext(manifestPath, rootFolder, out dwError))
+                if (m_hActCtx.ToInt64() != 0 || CreateContext(manifestPath, rootFolder, out dwError))
                 {
                     cookie = ActivateContext(out dwError);
                 }
@@ -221,7 +221,7 @@ namespace BradeNo.AspManifestHelpers
             {
                 // A zero cookie is what ActivateContext returns on failure, so it is rejected
                 // here.
-                if (m_hActCtx.ToInt32() == 0 || IntPtr.Zero == cookie)
+                if (m_hActCtx.ToInt64() == 0 || IntPtr.Zero == cookie)
                 {
                     dwError = ERROR_INVALID_HANDLE;
                     bRet = false;
@@ -246,7 +246,7 @@ namespace BradeNo.AspManifestHelpers
 
             lock (this)
             {
-                if (m_hActCtx.ToInt32() == 0)
+                if (m_hActCtx.ToInt64() == 0)
                 {
                     dwError = ERROR_INVALID_HANDLE;
                     bRet = false;

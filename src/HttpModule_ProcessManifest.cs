@@ -35,7 +35,7 @@ namespace BradeNo.AspManifestHelpers
             {
                 string oStr = string.Format("HttpModule_ProcessManifest.Init: " +
                     "Cannot create process-default win32 sxs context, error={0} manifest={1} url={2}",
-                    dwError, manifestPath, application.Context.Request.Url);
+                    dwError, manifestPath, HttpRuntime.UsingIntegratedPipeline ? null : application.Context.Request.Url);
                 Trace.WriteLine(oStr, "HttpModule_ProcessManifest");
                 ApplicationException ex = new ApplicationException(oStr);
                 throw ex;

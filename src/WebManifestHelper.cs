@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Web;
 
 namespace BradeNo.AspManifestHelpers
@@ -21,10 +22,12 @@ namespace BradeNo.AspManifestHelpers
 
         ~WebManifestHelper()
         {
+            // An exception thrown on the finalizer thread would end the process, so this is traced.
             if (IntPtr.Zero != m_cookie)
             {
-                throw new ApplicationException("~WebManifestHelper: Manifest must be explicitly deactivated!");
+                Trace.WriteLine("~WebManifestHelper: Manifest must be explicitly deactivated!", "WebManifestHelper");
             }
+            m_ach.Clear();
         }
 
         public bool DeactivateWebManifest()
@@ -37,9 +40,10 @@ namespace BradeNo.AspManifestHelpers
             }
 
             bool bRetval = m_ach.DeactivateContext(m_cookie, out dwError);
-            // The cookie is cleared even when deactivation fails, so a later activation is not
-            // blocked.
+            // The cookie is cleared and the context released even when deactivation fails, so a
+            // later activation is not blocked and creates the context from its own file.
             m_cookie = IntPtr.Zero;
+            m_ach.Clear();
             return bRetval;
         }
 

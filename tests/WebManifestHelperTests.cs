@@ -34,6 +34,10 @@ namespace BradeNo.AspManifestHelpers.Tests
             Assert.True(helper.ActivateWebManifest("webapp.manifest"));
             Assert.Throws<ApplicationException>(() => helper.ActivateWebManifest("webapp.manifest"));
             Assert.True(helper.DeactivateWebManifest());
+
+            // The context was released, so the next activation reads its own file.
+            Assert.False(helper.ActivateWebManifest("missing.manifest"));
+            Assert.Equal(2u, helper.dwError);
         }
     }
 }
