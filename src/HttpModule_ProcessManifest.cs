@@ -37,8 +37,7 @@ namespace BradeNo.AspManifestHelpers
                     "Cannot create process-default win32 sxs context, error={0} manifest={1} url={2}",
                     dwError, manifestPath, HttpRuntime.UsingIntegratedPipeline ? null : application.Context.Request.Url);
                 Trace.WriteLine(oStr, "HttpModule_ProcessManifest");
-                ApplicationException ex = new ApplicationException(oStr);
-                throw ex;
+                throw new ApplicationException(oStr);
             }
 
             // Ouput Info
