@@ -62,7 +62,7 @@ namespace BradeNo.AspManifestHelpers
             string AppFullDir = AppDomain.CurrentDomain.BaseDirectory;
             // The name is appended without a separator, which relies on BaseDirectory ending in
             // one.
-            string manifestPath = AppFullDir + @fileName;
+            string manifestPath = AppFullDir + fileName;
 
             m_cookie = m_ach.CreateAndActivate(manifestPath, AppFullDir, out dwError);
             return (IntPtr.Zero != m_cookie);
